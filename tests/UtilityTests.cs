@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior( DisableTestParallelization = true )]
+
+namespace SSMono.X509Certificates.Utility.Tests
+{
+	public class UtilityTests : IDisposable
+	{
+		static readonly string stores = Path.Combine( Path.GetTempPath(), "x509-stores-" + Guid.NewGuid() );
+		static readonly string ca = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "ca.der" );
+		static readonly string device = Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "device.der" );
+
+		static UtilityTests()
+		{
+			Environment.SetEnvironmentVariable( "XDG_CONFIG_HOME", stores );
+			// Nothing listens there: the OID registry is never asked past this machine.
+			Environment.SetEnvironmentVariable( "http_proxy", "http://127.0.0.1:1" );
+		}
+
+		public void Dispose()
+		{
+			if ( Directory.Exists( stores ) )
+				Directory.Delete( stores, true );
+		}
+
+		//=========================================================================
+
+		static string Run( string commandLine )
+		{
+			var console = Console.Out;
+			var output = new StringWriter();
+			Console.SetOut( output );
+			try
+			{
+				Utility.SSMonoX509CertificatesUtilityMain( commandLine );
+			}
+			finally
+			{
+				Console.SetOut( console );
+			}
+			return output.ToString();
+		}
+
+		//=========================================================================
+
+		[Fact]
+		public void HelpShowsTheUsageAndTheOptions()
+		{
+			foreach ( var commandLine in new[] { "", "-?", "--help" } )
+			{
+				var output = Run( commandLine );
+				Assert.Contains( "Where Cmd = [ADD|REM|LIST|VIEW]", output );
+				Assert.Contains( "Where Certificate_Store = [AddressBook|AuthRoot|CertificateAuthority|My|Root|TrustedPeople|TrustedPublisher]", output );
+				Assert.Contains( "--location=LOCATION", output );
+			}
+		}
+
+		[Fact]
+		public void VersionShowsTheAssemblyVersion()
+		{
+			Assert.Equal( "X509CertificateUtility Version: 1.0.0.0\r\n", Run( "--version" ) );
+		}
+
+		[Fact]
+		public void AddPutsTheCertificateInTheStoreOnce()
+		{
+			var output = Run( $"add Root \"{ca}\"" );
+			Assert.Contains( "Serial number: 1001\r\n", output );
+			Assert.Contains( "Subject: Crestron Test CA; Crestron Electronics; US\r\n", output );
+			Assert.Contains( "X509Certificate '' already in X509Store.", Run( $"add Root \"{ca}\"" ) );
+		}
+
+		[Fact]
+		public void ListShowsARowForEachCertificate()
+		{
+			Run( $"add Root \"{ca}\"" );
+			Run( $"add Root \"{device}\"" );
+			var output = Run( "list Root" );
+			Assert.Contains( "Store: Root [CurrentUser]", output );
+			Assert.Matches( @"Crestron Test CA +\| 1001 +\| 19 Nov, 2126 \| Yes      \|", output );
+			Assert.Matches( @"Crestron Test CA +\| 2002 +\| 19 Nov, 2126 \| Yes      \|", output );
+		}
+
+		[Fact]
+		public void ViewDecodesTheExtensions()
+		{
+			Run( $"add Root \"{ca}\"" );
+			Run( $"add Root \"{device}\"" );
+
+			var output = Run( "view Root \"Crestron Test CA\" 2002" );
+			Assert.Contains( "Subject: test-device; Test Devices; US\r\n", output );
+			Assert.Contains( "Crestron certificate: Yes\r\n", output );
+			Assert.Contains( ": KeyID=fa 03 96 0a 31 91 41 eb ad 75 eb fa f9 f3 9f 77 3c 3d 8f 40, Certificate Issuer: Directory Address: CN=Crestron Test CA, O=Crestron Electronics, C=US, Certificate Serial Number=10 01\r\n", output );
+			Assert.Contains( ": DeviceTemplate\r\n", output );
+			Assert.Contains( ": 65537\r\n", output );
+			Assert.Contains( "    1.3.6.1.4.1.55555.1.1: 0c 07 70 72 69 76 61 74 65\r\n", output );
+			Assert.Contains( "    Basic Constraints: Subject Type=End Entity, Path Length Constraint=None\r\n", output );
+
+			output = Run( "view Root \"Crestron Test CA\" 2002 --verbose" );
+			Assert.Contains( "Issuer: \r\n        CN=Crestron Test CA\r\n        O=Crestron Electronics\r\n        C=US\r\n", output );
+			Assert.Contains( "    Basic Constraints: \r\n        Subject Type=End Entity\n        Path Length Constraint=None\n    Subject Key Identifier:", output );
+		}
+	}
+}
