@@ -78,10 +78,8 @@ namespace SSMono.X509Certificates.Utility
 							return;
 						}
 						var storeName = GetStoreName( args[1], options );
-						// "list" tests for Disallowed, while the other commands test
-						// default(StoreName). GetStoreName returns the default value when it
-						// fails.
-						if ( storeName == StoreName.Disallowed ) // Unknown store name
+						// GetStoreName returns the default value when it fails.
+						if ( storeName == default( StoreName ) ) // Unknown store name
 							return;
 
 						var storeLocation = options.StoreLocation != null ? GetStoreLocation( options.StoreLocation, false, options ) : StoreLocation.CurrentUser;
@@ -280,7 +278,7 @@ namespace SSMono.X509Certificates.Utility
 						try
 						{
 							store = new X509Store( storeName, storeLocation );
-							store.Open( OpenFlags.OpenExistingOnly );
+							store.Open( OpenFlags.ReadWrite | OpenFlags.OpenExistingOnly );
 						}
 						catch
 						{

@@ -102,5 +102,52 @@ namespace SSMono.X509Certificates.Utility.Tests
 			Assert.Contains( "Issuer: \r\n        CN=Crestron Test CA\r\n        O=Crestron Electronics\r\n        C=US\r\n", output );
 			Assert.Contains( "    Basic Constraints: \r\n        Subject Type=End Entity\n        Path Length Constraint=None\n    Subject Key Identifier:", output );
 		}
+
+		[Fact]
+		public void RemRemovesOnlyTheOneCertificateThatMatches()
+		{
+			Run( $"add Root \"{ca}\"" );
+			Run( $"add Root \"{device}\"" );
+
+			Assert.Equal( "X509Certificate2 'Crestron Test CA' not found.\r\n", Run( "rem Root \"Crestron Test CA\"" ) );
+			Assert.Equal( "X509Certificate2 'Nobody' not found.\r\n", Run( "rem Root Nobody" ) );
+			var output = Run( "list Root" );
+			Assert.Contains( "| 1001 ", output );
+			Assert.Contains( "| 2002 ", output );
+
+			Assert.Equal( "", Run( "rem Root \"Crestron Test CA\" 2002" ) );
+			output = Run( "list Root" );
+			Assert.Contains( "| 1001 ", output );
+			Assert.DoesNotContain( "| 2002 ", output );
+
+			Assert.Equal( "", Run( "rem Root \"Crestron Test CA\"" ) );
+			Assert.DoesNotContain( "| 1001 ", Run( "list Root" ) );
+		}
+
+		[Fact]
+		public void CommandErrorsEndAfterTheUsage()
+		{
+			var usage = Run( "--help" );
+			Assert.Equal( "Error: Invalid store name.\r\n" + usage, Run( "list Nowhere" ) );
+			Assert.Equal( "Error: Invalid store name.\r\n" + usage, Run( "view Nowhere \"Crestron Test CA\"" ) );
+			Assert.Equal( "Error: Invalid store location.\r\n" + usage, Run( "list Root -l Moon" ) );
+			Assert.Equal( "Error: Missing argument.\r\n" + usage, Run( "view Root" ) );
+
+			var output = Run( $"add Root \"{ca}\" --user" );
+			Assert.StartsWith( "Command error: ", output );
+			Assert.Contains( "--user", output );
+			Assert.EndsWith( "\r\n" + usage, output );
+		}
+
+		[Fact]
+		public void AddEndsAtAFileThatHoldsNoCertificate()
+		{
+			Assert.Matches( @"^Could not access or read '/nowhere/ca\.der': [^\n]+\.\r\n$", Run( "add Root /nowhere/ca.der" ) );
+
+			var text = Path.Combine( stores, "text.der" );
+			Directory.CreateDirectory( stores );
+			File.WriteAllText( text, "not a certificate" );
+			Assert.Matches( @"^Could not extract valid X509Certificate from contents of '.*text\.der': [^\n]+\.\r\n$", Run( $"add Root \"{text}\"" ) );
+		}
 	}
 }
