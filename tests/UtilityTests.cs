@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 [assembly: CollectionBehavior( DisableTestParallelization = true )]
@@ -148,6 +152,48 @@ namespace SSMono.X509Certificates.Utility.Tests
 			Directory.CreateDirectory( stores );
 			File.WriteAllText( text, "not a certificate" );
 			Assert.Matches( @"^Could not extract valid X509Certificate from contents of '.*text\.der': [^\n]+\.\r\n$", Run( $"add Root \"{text}\"" ) );
+		}
+
+		[Fact]
+		public void ViewNamesExtensionsThroughTheOidRegistry()
+		{
+			var free = new TcpListener( IPAddress.Loopback, 0 );
+			free.Start();
+			var port = ( (IPEndPoint)free.LocalEndpoint ).Port;
+			free.Stop();
+
+			var registry = Process.Start( "mono", $"\"{Path.Combine( AppDomain.CurrentDomain.BaseDirectory, "OidRegistry.exe" )}\" {port}" );
+			try
+			{
+				for ( var tries = 0; tries < 100 && !Listens( port ); tries++ )
+					Thread.Sleep( 100 );
+
+				Environment.SetEnvironmentVariable( "http_proxy", $"http://127.0.0.1:{port}" );
+				Run( $"add Root \"{ca}\"" );
+				Run( $"add Root \"{device}\"" );
+				var output = Run( "view Root \"Crestron Test CA\" 2002" );
+				Assert.Contains( "    Authority Key Identifier: KeyID=fa 03 96", output );
+				Assert.Contains( "    Certificate Template Name: DeviceTemplate\r\n", output );
+				Assert.Contains( "    1.3.6.1.4.1.55555.1.1: 0c 07", output );
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable( "http_proxy", "http://127.0.0.1:1" );
+				registry.Kill();
+			}
+		}
+
+		static bool Listens( int port )
+		{
+			try
+			{
+				new TcpClient( "127.0.0.1", port ).Close();
+				return true;
+			}
+			catch ( SocketException )
+			{
+				return false;
+			}
 		}
 	}
 }
