@@ -49,6 +49,14 @@ namespace SSMono.X509Certificates.Utility.Tests
 
 		//=========================================================================
 
+		static void AddTheTestCertificates()
+		{
+			Run( $"add Root \"{ca}\"" );
+			Run( $"add Root \"{device}\"" );
+		}
+
+		//=========================================================================
+
 		[Fact]
 		public void HelpShowsTheUsageAndTheOptions()
 		{
@@ -79,8 +87,7 @@ namespace SSMono.X509Certificates.Utility.Tests
 		[Fact]
 		public void ListShowsARowForEachCertificate()
 		{
-			Run( $"add Root \"{ca}\"" );
-			Run( $"add Root \"{device}\"" );
+			AddTheTestCertificates();
 			var output = Run( "list Root" );
 			Assert.Contains( "Store: Root [CurrentUser]", output );
 			Assert.Matches( @"Crestron Test CA +\| 1001 +\| 19 Nov, 2126 \| Yes      \|", output );
@@ -90,8 +97,7 @@ namespace SSMono.X509Certificates.Utility.Tests
 		[Fact]
 		public void ViewDecodesTheExtensions()
 		{
-			Run( $"add Root \"{ca}\"" );
-			Run( $"add Root \"{device}\"" );
+			AddTheTestCertificates();
 
 			var output = Run( "view Root \"Crestron Test CA\" 2002" );
 			Assert.Contains( "Subject: test-device; Test Devices; US\r\n", output );
@@ -110,8 +116,7 @@ namespace SSMono.X509Certificates.Utility.Tests
 		[Fact]
 		public void RemRemovesOnlyTheOneCertificateThatMatches()
 		{
-			Run( $"add Root \"{ca}\"" );
-			Run( $"add Root \"{device}\"" );
+			AddTheTestCertificates();
 
 			Assert.Equal( "X509Certificate2 'Crestron Test CA' not found.\r\n", Run( "rem Root \"Crestron Test CA\"" ) );
 			Assert.Equal( "X509Certificate2 'Nobody' not found.\r\n", Run( "rem Root Nobody" ) );
@@ -169,8 +174,7 @@ namespace SSMono.X509Certificates.Utility.Tests
 					Thread.Sleep( 100 );
 
 				Environment.SetEnvironmentVariable( "http_proxy", $"http://127.0.0.1:{port}" );
-				Run( $"add Root \"{ca}\"" );
-				Run( $"add Root \"{device}\"" );
+				AddTheTestCertificates();
 				var output = Run( "view Root \"Crestron Test CA\" 2002" );
 				Assert.Contains( "    Authority Key Identifier: KeyID=fa 03 96", output );
 				Assert.Contains( "    Certificate Template Name: DeviceTemplate\r\n", output );
