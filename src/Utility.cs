@@ -595,7 +595,16 @@ namespace SSMono.X509Certificates.Utility
 			// This is a blocking HTTP lookup made while the console command runs. A non-200
 			// response is not cached, so the next call tries again.
 			var client = new HttpClient { KeepAlive = false, Accept = "text/html" };
-			var response = client.GetResponse( "http://www.oid-info.com/get/" + oid );
+			HttpClientResponse response;
+			try
+			{
+				response = client.GetResponse( "http://www.oid-info.com/get/" + oid );
+			}
+			catch ( Exception )
+			{
+				// Without network access the extension keeps its dotted name.
+				return null;
+			}
 			if ( response == null || response.Code != 200 )
 				return null;
 			
@@ -632,13 +641,22 @@ namespace SSMono.X509Certificates.Utility
 					return output;
 				} );
 				html = html.Replace( "<br>", "<br/>" );
-				// Everything before "<html>" is cut off. If the tag is missing, IndexOf returns -1
-				// and Substring throws.
-				html = html.Substring( html.IndexOf( "<html>", System.StringComparison.InvariantCultureIgnoreCase ) );
+				// Everything before "<html>" is cut off. A page without the tag names nothing.
+				var start = html.IndexOf( "<html>", System.StringComparison.InvariantCultureIgnoreCase );
+				if ( start < 0 )
+					return null;
+				html = html.Substring( start );
 				// "&nbsp;" is dropped before the remaining '&' are escaped. In that order the "&"
 				// of "&nbsp;" is never turned into "&amp;nbsp;".
 				html = html.Replace( "&nbsp;", "" ).Replace( "&", "&amp;" );
-				root = XElement.Parse( html );
+				try
+				{
+					root = XElement.Parse( html );
+				}
+				catch ( Exception )
+				{
+					return null;
+				}
 			}
 			// The title text tells a page for an unknown OID apart from a real one. A miss is
 			// cached as null so the same OID is not fetched again.

@@ -24,16 +24,8 @@ namespace Crestron.SimplSharp.Net.Http
 			var viaProxy = !String.IsNullOrEmpty( proxy );
 			var server = viaProxy ? new Uri( proxy ) : uri;
 
-			TcpClient connection;
-			try
-			{
-				connection = new TcpClient( server.Host, server.Port );
-			}
-			catch ( SocketException )
-			{
-				return null;
-			}
-
+			// Like the processor's client, a server that can't be reached throws.
+			var connection = new TcpClient( server.Host, server.Port );
 			var wire = new MemoryStream();
 			using ( connection )
 			{

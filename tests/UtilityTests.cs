@@ -25,6 +25,8 @@ namespace SSMono.X509Certificates.Utility.Tests
 
 		public void Dispose()
 		{
+			// Each test asks the OID registry afresh.
+			( (System.Collections.IDictionary)typeof( Utility ).GetField( "dictOid", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static ).GetValue( null ) ).Clear();
 			if ( Directory.Exists( stores ) )
 				Directory.Delete( stores, true );
 		}
@@ -184,6 +186,44 @@ namespace SSMono.X509Certificates.Utility.Tests
 			{
 				Environment.SetEnvironmentVariable( "http_proxy", "http://127.0.0.1:1" );
 				registry.Kill();
+			}
+		}
+
+		[Theory]
+		[InlineData( "Content-Length: 29\r\n\r\n<html><title>x</title></html>" )]
+		[InlineData( "Transfer-Encoding: chunked\r\n\r\n6\r\n<html>\r\n0\r\n\r\n" )]
+		public void ViewKeepsTheDottedNameWhenTheRegistryPageCantBeRead( string page )
+		{
+			var server = new TcpListener( IPAddress.Loopback, 0 );
+			server.Start();
+			new Thread( () =>
+			{
+				try
+				{
+					while ( true )
+						using ( var client = server.AcceptTcpClient() )
+						{
+							var stream = client.GetStream();
+							stream.Read( new byte[4096], 0, 4096 );
+							var answer = System.Text.Encoding.ASCII.GetBytes( "HTTP/1.1 200 OK\r\n" + page );
+							stream.Write( answer, 0, answer.Length );
+						}
+				}
+				catch ( Exception )
+				{
+				}
+			} ).Start();
+			try
+			{
+				Environment.SetEnvironmentVariable( "http_proxy", $"http://127.0.0.1:{( (IPEndPoint)server.LocalEndpoint ).Port}" );
+				AddTheTestCertificates();
+				var output = Run( "view Root \"Crestron Test CA\" 2002" );
+				Assert.Contains( "    1.3.6.1.4.1.55555.1.1: 0c 07 70 72 69 76 61 74 65\r\n", output );
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable( "http_proxy", "http://127.0.0.1:1" );
+				server.Stop();
 			}
 		}
 
