@@ -164,8 +164,14 @@ namespace SSMono.X509Certificates.Utility
 
 						var cert = certs[0];
 
-						DisplayCertInfo( cert, store, options );
-						store.Close();
+						try
+						{
+							DisplayCertInfo( cert, store, options );
+						}
+						finally
+						{
+							store.Close();
+						}
 					}
 					break;
 
@@ -249,8 +255,14 @@ namespace SSMono.X509Certificates.Utility
 							return;
 						}
 
-						DisplayCertInfo( cert, store, options );
-						store.Close();
+						try
+						{
+							DisplayCertInfo( cert, store, options );
+						}
+						finally
+						{
+							store.Close();
+						}
 					}
 					break;
 
