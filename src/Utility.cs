@@ -70,14 +70,12 @@ namespace SSMono.X509Certificates.Utility
 			{
 				case "list":
 					{
-						// This check uses the raw args, not the positional arguments. args[1] is
-						// then taken as the store name, even if it is an option.
-						if ( args.Length < 2 ) // too few command line params
+						if ( options.PositionalArguments.Count < 2 ) // too few command line params
 						{
 							ShowHelp( options );
 							return;
 						}
-						var storeName = GetStoreName( args[1], options );
+						var storeName = GetStoreName( options.PositionalArguments[1], options );
 						// GetStoreName returns the default value when it fails.
 						if ( storeName == default( StoreName ) ) // Unknown store name
 							return;
