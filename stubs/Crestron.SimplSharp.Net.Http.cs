@@ -24,10 +24,9 @@ namespace Crestron.SimplSharp.Net.Http
 			var viaProxy = !String.IsNullOrEmpty( proxy );
 			var server = viaProxy ? new Uri( proxy ) : uri;
 
-			// Like the processor's client, a server that can't be reached throws.
-			var connection = new TcpClient( server.Host, server.Port );
 			var wire = new MemoryStream();
-			using ( connection )
+			// Like the processor's client, a server that can't be reached throws.
+			using ( var connection = new TcpClient( server.Host, server.Port ) )
 			{
 				var stream = connection.GetStream();
 				// One request a connection: the response ends when the server closes it.
