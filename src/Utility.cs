@@ -510,13 +510,12 @@ namespace SSMono.X509Certificates.Utility
 			{
 				sb.Append( ", Certificate Issuer: " );
 
-				var b = a;
-				for ( var i = 0; i < b.Count; i++ )
+				for ( var i = 0; i < a.Count; i++ )
 				{
 					if ( i != 0 )
 						sb.Append( ", " );
 
-					var name = b[i];
+					var name = a[i];
 					switch ( name.Tag )
 					{
 						// Only directoryName entries (0xA4) are printed. Other GeneralName kinds
