@@ -632,7 +632,7 @@ namespace SSMono.X509Certificates.Utility
 					foreach ( Capture cap in attributes )
 					{
 						var value = cap.Value;
-						var attribute = value.TrimStart( new char[] { } );
+						var attribute = value.TrimStart();
 						output = output.Replace( value, String.Format( "{1}{0}=\"{0}\"", attribute, value[0] ) );
 					}
 					return output;
@@ -644,14 +644,14 @@ namespace SSMono.X509Certificates.Utility
 					foreach ( Capture cap in attributes )
 					{
 						var value = cap.Value;
-						var newValue = value.Substring( 1 ).TrimStart( new char[] { } );
+						var newValue = value.Substring( 1 ).TrimStart();
 						output = output.Replace( value, String.Format( "= \"{0}\"", newValue ) );
 					}
 					return output;
 				} );
 				html = html.Replace( "<br>", "<br/>" );
 				// Everything before "<html>" is cut off. A page without the tag names nothing.
-				var start = html.IndexOf( "<html>", System.StringComparison.InvariantCultureIgnoreCase );
+				var start = html.IndexOf( "<html>", StringComparison.InvariantCultureIgnoreCase );
 				if ( start < 0 )
 					return null;
 				html = html.Substring( start );
